@@ -1,0 +1,24 @@
+using System;
+
+namespace ElviRex
+{
+    class Program
+    {
+        static void Main()
+        {
+            try
+            {
+                // Any exception from the scripts ends the process with exit code 7; normal
+                // completion returns 0.
+                RunScripts runScripts = new RunScripts();
+                String stJSONDiag = runScripts.StartScripts();
+
+            }
+            catch (Exception e)
+            {
+                String stTemp = e.ToString();
+                Environment.Exit(7); // General Error was 7
+            }
+        }
+    }
+}
