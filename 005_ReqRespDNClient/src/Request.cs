@@ -70,6 +70,13 @@ namespace ReqRespDNClient
             E_SLAVE_NOT_MONITORING = 0x80000017
         };
 
+        public enum RequestCode : uint
+        {
+            rrSendMail = 252,
+            rrSetCustomInfo = 278,
+            rrGetSystemInfo = 318
+        };
+
         private class SendParams
         {
 
