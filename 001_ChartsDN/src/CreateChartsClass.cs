@@ -161,7 +161,7 @@ namespace ChartsDN
         void SetYAxis(ref dotnetCHARTING.WinForms.Chart chart1, ChartInfo ci, double highestVal, double lowestVal)
         {
             highestVal = Math.Max(highestVal, ci.thresholdLine);
-            lowestVal = Math.Max(lowestVal, ci.thresholdLine);
+            lowestVal = Math.Min(lowestVal, ci.thresholdLine);
 
             if (lowestVal > 0)
             {

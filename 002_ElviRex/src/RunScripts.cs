@@ -1799,6 +1799,7 @@ namespace ElviRex
                     }
                 }
                 // errorLog is written between double quotes without further escaping.
+                errorLog = Constants.errorLog;
                 if (errorLog != null && errorLog != "")
                 {
                     returnJSONString2 += String.Format(",\"log_entries\": \"{0}\"", errorLog);

@@ -357,7 +357,7 @@ namespace ReqRespDNClient
             }
             else
             {
-                uint uval = Convert.ToUInt32(txtVal);
+                uint uval = unchecked((uint)Convert.ToInt64(txtVal));
                 val = BitConverter.ToInt32(BitConverter.GetBytes(uval), 0);
             }
 

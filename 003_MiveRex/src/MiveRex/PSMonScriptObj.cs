@@ -276,7 +276,7 @@ namespace MiveRex
 			PSMonScriptObj.MonitorStatusCodes mscRetVal = MonitorStatusCodes.msUNKNOWN;
 			Request lReq = new Request();
 			Request.rrCode lCode = 0;
-            XMLArchive xmlOut = new XMLArchive(eXMLArchiveMode.DataOut);
+            XMLArchive xmlOut = new XMLArchive(eXMLArchiveMode.xamWRITE);
 
             xmlOut.WriteToArchive("OC", computerName);
             // OSGuess is always sent empty.

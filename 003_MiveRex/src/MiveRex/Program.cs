@@ -185,7 +185,7 @@ namespace MiveRex
                 {
                     // this is a RETCODE request - which means that the original process
                     // is polling for status on it's command
-                    string[] args2 = cmd.Split(' ');
+                    string[] args2 = cmd.Split(' ', '|');
 
                     // check for a mismatch (happens sometimes)
                     int nPIDCaller = Convert.ToInt32(args2[1]);
@@ -448,7 +448,7 @@ namespace MiveRex
             uint retcode = 0;
             uint connectionHandle = 0;
 
-            XMLArchive pa = new XMLArchive(eXMLArchiveMode.enumExportMode);
+            XMLArchive pa = new XMLArchive(eXMLArchiveMode.xamWRITE);
             // execute the esx query here 
             try
             {
@@ -675,6 +675,7 @@ namespace MiveRex
         {
             // Get the file to play and the mapped drive
             string fileToPlay = "";
+            IWavePlayer device = null;
             try
             {
                 // get the file
@@ -691,7 +692,6 @@ namespace MiveRex
 
                 // create the playback device and audio file reader
                 WaveCallbackInfo info = WaveCallbackInfo.NewWindow();
-                IWavePlayer device = null;
                 if (0 == device_num)
                     device = new DirectSoundOut(300);
                 else
@@ -745,6 +745,11 @@ namespace MiveRex
             {
                 Request.RecordErrMsg("Helper.HandlePlayWaveRequest", string.Format("Exception: {0}, Stack={1}, filename={2}", 
                     e.Message, e.StackTrace, fileToPlay));
+                // release the device that failed to play
+                if (null != device)
+                {
+                    try { device.Dispose(); } catch (Exception) { }
+                }
                 return 0x80000008u;
             }
         }

@@ -616,6 +616,7 @@ namespace VMWareClient
             "summary.hardware.numCpuThreads",
             "summary.hardware.numNics",
             "summary.runtime.bootTime",
+            "summary.runtime.healthSystemRuntime",
             "vm",
         };
 
