@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Management.Automation;
-using System.Management.Automation.Runspaces;
-using System.Text;
 using ReqRespDNClient;
 
 namespace PAWMI
@@ -52,15 +50,13 @@ namespace PAWMI
                     arch.ReadFromArchive("WQL", ref wql, "");
                     Request.RecordErrMsg("GetWMI.HandleWMIRequest", string.Format("DEXID={0} COMPUTER={1} NAMESPACE={2} WQL={3}", dexid, computer, wmiNamespace, wql));
 
-                    // run the query
-                    Runspace runspace = RunspaceFactory.CreateRunspace(InitialSessionState.CreateDefault());
-                    runspace.Open();
-                    Pipeline pipeLine = runspace.CreatePipeline();
-                    runspace.SessionStateProxy.SetVariable("computer", computer);
-                    runspace.SessionStateProxy.SetVariable("namespace", wmiNamespace);
-                    runspace.SessionStateProxy.SetVariable("wql", wql);
-                    pipeLine.Commands.AddScript(WMI_SCRIPT);
-                    Collection<PSObject> results = pipeLine.Invoke();
+                    // run the query; an unreachable computer, a bad namespace or query come back as errors
+                    Dictionary<string, object> variables = new Dictionary<string, object>();
+                    variables["computer"] = computer;
+                    variables["namespace"] = wmiNamespace;
+                    variables["wql"] = wql;
+                    Collection<PSObject> results;
+                    string errors = MiveRex.PowerShell.RunScript(WMI_SCRIPT, variables, "GetWMI.HandleWMIRequest", out results);
                     foreach (PSObject row in results)
                     {
                         Dictionary<string, string> names = new Dictionary<string, string>();
@@ -71,23 +67,11 @@ namespace PAWMI
                         }
                         rows.Add(names);
                     }
-
-                    // an unreachable computer, a bad namespace or query come back as errors
-                    StringBuilder errors = new StringBuilder();
-                    while (!pipeLine.Error.EndOfPipeline)
-                    {
-                        PSObject value = pipeLine.Error.Read() as PSObject;
-                        ErrorRecord r = (null != value) ? value.BaseObject as ErrorRecord : null;
-                        if (null != r) errors.AppendLine(r.Exception.Message);
-                    }
                     if (0 != errors.Length)
                     {
                         errID = 2;
-                        errInfo = errors.ToString().Trim();
+                        errInfo = errors;
                     }
-                    pipeLine.Dispose();
-                    runspace.Close();
-                    runspace.Dispose();
                 }
             }
             catch (Exception ex)
@@ -102,22 +86,7 @@ namespace PAWMI
             XMLArchive pa = new XMLArchive(eXMLArchiveMode.xamWRITE);
             pa.WriteToArchive("ERRID", errID);
             pa.WriteToArchive("ERRINFO", errInfo);
-            using (new XMLStartElement(pa, "ROWS"))
-            {
-                pa.WriteToArchive("count", (uint)rows.Count);
-                foreach (Dictionary<string, string> names in rows)
-                {
-                    using (new XMLStartElement(pa, "Obj-Item"))
-                    {
-                        pa.WriteToArchive("Item_count", (uint)names.Count);
-                        foreach (KeyValuePair<string, string> nv in names)
-                        {
-                            pa.WriteToArchive("first", nv.Key);
-                            pa.WriteToArchive("second", nv.Value);
-                        }
-                    }
-                }
-            }
+            MiveRex.PowerShell.WriteNameValueArray(pa, "ROWS", rows);
             Request reqOut = new Request();
             string sOut = "";
             Request.rrCode rcOut = 0;
