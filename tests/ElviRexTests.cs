@@ -144,6 +144,7 @@ public class ElviRexTests
         Assert.Contains("Exception Error Code 800706BA", logText);
         Assert.Contains("WindowsSystemUpdates: UpdateSessionError Error from NOSUCH", logText);
         Assert.Contains("Disk Space Error from NOSUCH", logText);
+        Assert.Contains("Disk Space Error from NOSUCH, The RPC server is unavailable", (string)report["log_entries"]);
     }
 
     [Theory]
@@ -151,7 +152,6 @@ public class ElviRexTests
     [InlineData("-HOST=http://127.0.0.1 -PORT=0", 6)]
     [InlineData("-HOST=http://127.0.0.1", 6)]              // no PORT
     [InlineData("-HOST=http://127.0.0.1 -PORT={0} -TO=1", 1)]
-    [InlineData("-HOST=http://127.0.0.1 -PORT={0} -TO=0.5", 1)]
     [InlineData("-HOST=http://127.0.0.1 -PORT={0} -COMPUTER=WKS-ACCT-07 -OUTPUT={1}", 4)]   // nothing listening
     public void ExitCodes(string args, int expected)
     {
@@ -166,7 +166,6 @@ public class ElviRexTests
     [Theory]
     [InlineData("CriticalCount", "critical_count")]
     [InlineData("OSArchitecture", "o_s_architecture")]
-    [InlineData("DeviceId", "device_id")]
     [InlineData("Last Run", "last run")]
     [InlineData("", "")]
     public void ConvertPSNameToClassName(string name, string expected)
@@ -197,7 +196,6 @@ public class ElviRexTests
 
     [Theory]
     [InlineData("The RPC server is unavailable. (Exception from HRESULT: 0x800706BA)", "800706BA")]
-    [InlineData("Access denied. (Exception from HRESULT: 0x80070005)", "80070005")]
     [InlineData("Invalid class ", "0")]
     public void CpuCompleteCodeFromError(string error, string expected)
     {

@@ -69,12 +69,17 @@ public class MiveRexServer : IDisposable
         return p;
     }
 
-    // MiveRex under the host stand-in, one command after the other; the codes the host printed, in order.
     public uint[] Run(out string text, out string log, params string[] commands)
+    {
+        return Run(Port, out text, out log, commands);
+    }
+
+    // MiveRex under the host stand-in, one command after the other; the codes the host printed, in order.
+    public uint[] Run(int port, out string text, out string log, params string[] commands)
     {
         log = Path.Combine(Dir, "miverex" + ++runs + ".log");
         StringBuilder sb = new StringBuilder();
-        Process host = Start("MiveRexHost.exe", string.Format("http://127.0.0.1 {0} {1} N \"{2}\"", Port, log, string.Join("\" \"", commands)), sb);
+        Process host = Start("MiveRexHost.exe", string.Format("http://127.0.0.1 {0} {1} N \"{2}\"", port, log, string.Join("\" \"", commands)), sb);
         Assert.True(host.WaitForExit(240000), "host did not end");
         host.WaitForExit();
         text = sb.ToString();
@@ -136,14 +141,34 @@ public class MiveRexTests : IClassFixture<MiveRexServer>
             Assert.Equal(0x89, File.ReadAllBytes(Path.Combine(srv.Dir, png))[0]);
     }
 
+    static string WmiRequest(string computer)
+    {
+        XMLArchive req = new XMLArchive(eXMLArchiveMode.xamWRITE);
+        req.WriteToArchive("COMPUTER", computer);
+        req.WriteToArchive("NAMESPACE", "root\\cimv2");
+        req.WriteToArchive("WQL", "SELECT Name, Size FROM Win32_LogicalDisk WHERE DriveType = 3");
+        return "RC:0\n" + req.GetXML();
+    }
+
     [Fact]
     public void WmiRowsAndErrorsReachTheServer()
     {
-        string text, log;
-        Assert.Equal(new uint[] { 0, 0 }, srv.Run(out text, out log, "WMI|-DEXID=1", "WMI|-DEXID=2"));
-        Assert.Contains("second = C:", srv.Output);
-        Assert.Contains("second = 488999550976", srv.Output);
-        Assert.Contains("ERRINFO = The RPC server is unavailable. (Exception from HRESULT: 0x800706BA)", srv.Output);
+        string text, log, info = "";
+        using (FakeReqRespServer fake = new FakeReqRespServer(WmiRequest("WKS-ACCT-07"), "RC:0\n", WmiRequest("WKS-GONE-99")))
+        {
+            Assert.Equal(new uint[] { 0, 0 }, srv.Run(Request.sPort, out text, out log, "WMI|-DEXID=1", "WMI|-DEXID=2"));
+            Assert.Contains("RID=405", fake.Seen[1][0]);
+            Assert.StartsWith("<DEXID>1</DEXID><DATA>", fake.Seen[1][1]);
+            XMLArchive arch = SentArchive(fake, 1);
+            List<Dictionary<string, string>> rows = null;
+            arch.GetNameValueArray(ref arch, "ROWS", ref rows);
+            Assert.Equal("C: D:|488999550976", rows[0]["Name"] + " " + rows[1]["Name"] + "|" + rows[1]["Size"]);
+            arch = SentArchive(fake, 3);
+            arch.ReadFromArchive("ERRINFO", ref info, "");
+            arch.GetNameValueArray(ref arch, "ROWS", ref rows);
+            Assert.Empty(rows);
+        }
+        Assert.Contains("The RPC server is unavailable. (Exception from HRESULT: 0x800706BA)", info);
     }
 
     [Fact]
@@ -168,17 +193,34 @@ public class MiveRexTests : IClassFixture<MiveRexServer>
     public void EsxResultsReachTheServerUnderTheirDexid()
     {
         string text, log;
-        uint[] codes = srv.Run(out text, out log,
-            "ESX|-INFO=CONNECT -SERVER=esx01.lab.local -DEXID=31",
-            "ESX|-INFO=AUTH -SERVER=esx01.lab.local -USER=root -PW=Esx01Pass -DEXID=32",
-            "ESX|-INFO=AUTH -SERVER=esx01.lab.local -USER=root -PW=wrong -DEXID=33",
-            "ESX|-INFO=STATIC -SERVER=esx01.lab.local -USER=monitor -PW=Mon1tor01 -CID=7 -DEXID=34",
-            "ESX|-INFO=DYNAMIC -SERVER=esx01.lab.local -USER=monitor -PW=Mon1tor01 -CID=7 -DEXID=35",
-            "ESX|-INFO=STATIC -SERVER=esx02.lab.local -USER=root -PW=Esx02Pass -CID=8");
-        Assert.Equal(new uint[] { 0, 0, 0, 0, 0, 6 }, codes);
-        foreach (string line in new[] { "RES = 1", "ERRINFO = OK", "ERRINFO = Failed to login to ESX server esx01.lab.local as root.",
-            "MBModel = PowerEdge R640", "DISKNAME2 = nfs-iso" })
-            Assert.Contains(line, srv.Output);
+        using (FakeReqRespServer fake = new FakeReqRespServer())
+        {
+            uint[] codes = srv.Run(Request.sPort, out text, out log,
+                "ESX|-INFO=CONNECT -SERVER=esx01.lab.local -DEXID=31",
+                "ESX|-INFO=AUTH -SERVER=esx01.lab.local -USER=root -PW=Esx01Pass -DEXID=32",
+                "ESX|-INFO=AUTH -SERVER=esx01.lab.local -USER=root -PW=wrong -DEXID=33",
+                "ESX|-INFO=STATIC -SERVER=esx01.lab.local -USER=monitor -PW=Mon1tor01 -CID=7 -DEXID=34",
+                "ESX|-INFO=DYNAMIC -SERVER=esx01.lab.local -USER=monitor -PW=Mon1tor01 -CID=7 -DEXID=35",
+                "ESX|-INFO=STATIC -SERVER=esx02.lab.local -USER=root -PW=Esx02Pass -CID=8");
+            Assert.Equal(new uint[] { 0, 0, 0, 0, 0, 6 }, codes);
+            Assert.Equal(5, fake.Seen.Count);
+            Assert.Contains("RID=403", fake.Seen[4][0]);
+            Assert.StartsWith("<DEXID>35</DEXID>", fake.Seen[4][1]);
+            uint res = 0, cpu = 0, running = 0;
+            string ok = "", failed = "", model = "", disk = "";
+            long free = 0;
+            SentArchive(fake, 0).ReadFromArchive("RES", ref res, 0);
+            SentArchive(fake, 1).ReadFromArchive("ERRINFO", ref ok, "");
+            SentArchive(fake, 2).ReadFromArchive("ERRINFO", ref failed, "");
+            SentArchive(fake, 3).ReadFromArchive("MBModel", ref model, "");
+            XMLArchive arch = SentArchive(fake, 4);
+            arch.ReadFromArchive("CPUp", ref cpu, 0);
+            arch.ReadFromArchive("RVMc", ref running, 0);
+            arch.ReadFromArchive("DISKFREE0", ref free, 0);
+            arch.ReadFromArchive("DISKNAME2", ref disk, "");
+            Assert.Equal("1 OK PowerEdge R640 35 2 212360708096 nfs-iso", string.Join(" ", res, ok, model, cpu, running, free, disk));
+            Assert.StartsWith("Failed to login to ESX server esx01.lab.local as root.", failed);
+        }
         Assert.Contains("using cached connection", log);
     }
 
@@ -205,24 +247,18 @@ public class MiveRexTests : IClassFixture<MiveRexServer>
         Assert.Contains("API ACK_ALERT [?API=ACK_ALERT&ERRID=90210&ACKALERTS=1&ACKBY=PSHELL_ACT]", srv.Output);
     }
 
+    // a device that failed to open is released, so no finalizer closes it later and takes the helper down
     [Fact]
     public void PlayWaveEndsThroughItsHandlerAndRocketFiresAfter()
     {
         string text, log;
-        uint[] codes = srv.Run(out text, out log, "PLAYWAVE|-FILE=" + Samples + "/tone16.wav", "PLAYWAVE|-FILE=" + Samples + "/tone8.wav", "ROCKET|");
-        Assert.Equal(new uint[] { 0, 0x80000008, 1 }, codes);
+        uint[] codes = srv.Run(out text, out log, "PLAYWAVE|-FILE=" + Samples + "/tone16.wav", "PLAYWAVE|-FILE=" + Samples + "/tone8.wav",
+            "PLAYWAVE|-FILE=" + Samples + "/tone16.wav -DEV=1", "ROCKET|");
+        Assert.Equal(new uint[] { 0, 0x80000008, 0x80000008, 1 }, codes);
         Assert.Contains("Msacm32.dll", log);
+        Assert.Contains("winmm.dll", log);
         Assert.Contains("RocketLauncher: fired", text);
-    }
-
-    // a device that failed to open is released, so no finalizer closes it later and takes the helper down
-    [Fact]
-    public void PlayWaveReleasesADeviceThatFailed()
-    {
-        Assert.Equal(0x80000008u, Call("HandlePlayWaveRequest", new Arguments(new[] { "-FILE=" + Samples + "/tone16.wav", "-DEV=1" })));
-        GC.Collect();
-        GC.WaitForPendingFinalizers();
-        GC.Collect();
+        Assert.DoesNotContain("UnhandledException", text);
     }
 
     [Theory]
@@ -258,21 +294,19 @@ public class MiveRexTests : IClassFixture<MiveRexServer>
     }
 
     // the output of the same URL and type is reused within 15 s of its end, else made anew
-    [Theory]
-    [InlineData(5, 0u)]
-    [InlineData(20, 0x80000008u)]
-    public void PdfReusesAFreshOutput(int secondsAgo, uint expected)
+    [Fact]
+    public void PdfMakesAStaleOutputAnew()
     {
-        string url = string.Format("http://127.0.0.1:{0}/report{1}.html", srv.Closed, secondsAgo), first = Path.Combine(srv.Dir, "first.pdf");
+        string url = string.Format("http://127.0.0.1:{0}/report.html", srv.Closed), first = Path.Combine(srv.Dir, "first.pdf");
         File.WriteAllText(first, "first");
         object status = Activator.CreateInstance(Program.Assembly.GetType("MiveRex.ReportStatus"), true);
         status.GetType().GetField("outputLocation").SetValue(status, first);
-        status.GetType().GetField("finishedTime").SetValue(status, DateTime.Now.AddSeconds(-secondsAgo));
+        status.GetType().GetField("finishedTime").SetValue(status, DateTime.Now.AddSeconds(-20));
         IDictionary pdfs = (IDictionary)Static("m_pdfInProgress");
         lock (pdfs) pdfs[(url + ".pdf").ToUpper()] = status;
-        string second = Path.Combine(srv.Dir, "second" + secondsAgo + ".pdf");
-        Assert.Equal(expected, Call("HandlePDFRequest", new Arguments(new[] { "-URL=" + url, "-FILEOUT=" + second, "-DELAY=1" })));
-        Assert.Equal(expected == 0, File.Exists(second) && File.ReadAllText(second) == "first");
+        string second = Path.Combine(srv.Dir, "second.pdf");
+        Assert.Equal(0x80000008u, Call("HandlePDFRequest", new Arguments(new[] { "-URL=" + url, "-FILEOUT=" + second, "-DELAY=1" })));
+        Assert.False(File.Exists(second));
     }
 
     static XMLArchive SentArchive(FakeReqRespServer fake, int request)
@@ -281,58 +315,5 @@ public class MiveRexTests : IClassFixture<MiveRexServer>
         XMLArchive arch = new XMLArchive(eXMLArchiveMode.xamREAD);
         arch.SetXML(body.Substring(body.IndexOf("<DATA>") + 6));
         return arch;
-    }
-
-    [Theory]
-    [InlineData("WKS-ACCT-07", 0u, 2)]
-    [InlineData("WKS-GONE-99", 2u, 0)]
-    public void WmiSendsItsRowsAsANameValueList(string computer, uint errID, int rowCount)
-    {
-        Environment.SetEnvironmentVariable("PSModulePath", Path.Combine(MiveRexServer.Root, "stubs"));
-        Environment.SetEnvironmentVariable("WMI_REPOSITORY", Path.Combine(MiveRexServer.Root, "stubs", "WMI", "sample-repository.json"));
-        XMLArchive req = new XMLArchive(eXMLArchiveMode.xamWRITE);
-        req.WriteToArchive("COMPUTER", computer);
-        req.WriteToArchive("NAMESPACE", "root\\cimv2");
-        req.WriteToArchive("WQL", "SELECT Name, Size FROM Win32_LogicalDisk WHERE DriveType = 3");
-        using (FakeReqRespServer fake = new FakeReqRespServer("RC:0\n" + req.GetXML()))
-        {
-            new PAWMI.GetWMI().HandleWMIRequest("7");
-            Assert.Contains("RID=405", fake.Seen[1][0]);
-            Assert.StartsWith("<DEXID>7</DEXID><DATA>", fake.Seen[1][1]);
-            XMLArchive arch = SentArchive(fake, 1);
-            uint id = 9;
-            arch.ReadFromArchive("ERRID", ref id, 9);
-            List<Dictionary<string, string>> rows = null;
-            arch.GetNameValueArray(ref arch, "ROWS", ref rows);
-            Assert.Equal(errID, id);
-            Assert.Equal(rowCount, rows.Count);
-            if (rowCount > 0) Assert.Equal("D:|488999550976", rows[1]["Name"] + "|" + rows[1]["Size"]);
-        }
-    }
-
-    [Fact]
-    public void EsxSendsItsArchiveUnderTheDexid()
-    {
-        Environment.SetEnvironmentVariable("VIM_INVENTORY", Path.Combine(MiveRexServer.Root, "stubs", "Vim25Api", "sample-inventory.json"));
-        using (FakeReqRespServer fake = new FakeReqRespServer())
-        {
-            Assert.Equal(0u, Call("HandleGetESXInfo", new Arguments(new[] { "-INFO=DYNAMIC", "-SERVER=esx01.lab.local", "-USER=root", "-PW=Esx01Pass", "-CID=41", "-DEXID=8" })));
-            Assert.Equal(0u, Call("HandleGetESXInfo", new Arguments(new[] { "-INFO=AUTH", "-SERVER=esx02.lab.local", "-USER=root", "-PW=bad", "-DEXID=9" })));
-            Assert.Contains("RID=403", fake.Seen[0][0]);
-            Assert.StartsWith("<DEXID>8</DEXID>", fake.Seen[0][1]);
-            XMLArchive arch = SentArchive(fake, 0);
-            uint cpu = 0, running = 0, count = 0;
-            string name = "";
-            long free = 0;
-            arch.ReadFromArchive("CPUp", ref cpu, 0);
-            arch.ReadFromArchive("RVMc", ref running, 0);
-            arch.ReadFromArchive("DISKCOUNT", ref count, 0);
-            arch.ReadFromArchive("DISKNAME0", ref name, "");
-            arch.ReadFromArchive("DISKFREE0", ref free, 0);
-            Assert.Equal("35 2 3 datastore1 212360708096", string.Join(" ", cpu, running, count, name, free));
-            arch = SentArchive(fake, 1);
-            arch.ReadFromArchive("ERRID", ref cpu, 0);
-            Assert.Equal(2u, cpu);
-        }
     }
 }

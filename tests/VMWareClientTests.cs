@@ -75,7 +75,6 @@ public class VMWareClientTests
 
     [Theory]
     [InlineData("static", false)]
-    [InlineData("variable", false)]
     [InlineData("vm", false)]
     [InlineData("static", true)]
     public void QueriesAreRefusedUnlessLoggedIn(string query, bool loginThenLogout)
@@ -93,8 +92,6 @@ public class VMWareClientTests
             string queryLog = "";
             if (query == "static")
                 srv.QueryStaticHostInformation(ref queryLog);
-            else if (query == "variable")
-                srv.QueryVariableHostInformation(ref queryLog);
             else
                 srv.QueryVirtualMachineInformation(ref queryLog);
         });

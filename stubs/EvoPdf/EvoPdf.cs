@@ -17,8 +17,8 @@ namespace EvoPdf
     public class PdfPageSize
     {
         public static readonly PdfPageSize Letter = new PdfPageSize(612, 792);
-        public float Width, Height;
-        public PdfPageSize(float width, float height) { Width = width; Height = height; }
+        internal readonly float Width, Height;
+        PdfPageSize(float width, float height) { Width = width; Height = height; }
     }
 
     public class PdfSecurityOptions
@@ -37,7 +37,7 @@ namespace EvoPdf
 
     public abstract class ConverterBase
     {
-        public const string UnlicensedMark = "EvoPdf stand-in: UNLICENSED - the licence key is not valid";
+        protected const string UnlicensedMark = "EvoPdf stand-in: UNLICENSED - the licence key is not valid";
         public string LicenseKey;
         public int ConversionDelay = 2;
         public int NavigationTimeout = 60;
@@ -150,9 +150,6 @@ namespace EvoPdf
                 g.Clear(Color.White);
                 for (int i = 0; i < lines.Count; i++)
                     g.DrawString(lines[i], font, i == 0 ? Brushes.Red : Brushes.Black, new RectangleF(20, 20 + i * lead, 984, lead));
-                using (Font big = new Font(FontFamily.GenericSansSerif, 48, FontStyle.Bold, GraphicsUnit.Pixel))
-                using (Brush b = new SolidBrush(Color.FromArgb(70, Color.Red)))
-                    g.DrawString("UNLICENSED", big, b, 330, bmp.Height / 2 - 24);
                 bmp.Save(fileName, format);
             }
         }

@@ -61,7 +61,7 @@ class MiveRexHost
             }
             if (name == "RETCODE")
             {
-                uint? code = Send(string.Format("RETCODE {0}|{1}", helperPid, arg));
+                uint? code = Send(string.Format("RETCODE {0} |{1}", helperPid, arg));
                 Console.WriteLine("HOST: RETCODE {0} -> {1}", arg, Hex(code));
                 continue;
             }
@@ -72,7 +72,7 @@ class MiveRexHost
             for (bool first = true; key != null && ret == 0xFFFFFFFF && DateTime.Now < until; first = false)
             {
                 if (!first) Thread.Sleep(500);
-                ret = Send(string.Format("RETCODE {0}|{1}", helperPid, key));
+                ret = Send(string.Format("RETCODE {0} |{1}", helperPid, key));
                 if (first && ret == 0xFFFFFFFF) Console.WriteLine("HOST: {0} in progress ({1})", name, Hex(ret));
             }
             if (ret == null || ret == 0xFFFFFFFF) failures++;

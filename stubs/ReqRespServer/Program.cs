@@ -38,10 +38,6 @@ namespace ReqRespServer
         static readonly Dictionary<uint, Pending> pending = new Dictionary<uint, Pending>();
         static readonly Dictionary<string, uint> statIDs = new Dictionary<string, uint>();
         static readonly Dictionary<uint, List<string>> stats = new Dictionary<uint, List<string>>();
-        static readonly List<string> reports = new List<string>();
-        static readonly List<string> mails = new List<string>();
-        static readonly List<string> acks = new List<string>();
-        static readonly Dictionary<string, string> packages = new Dictionary<string, string>();
 
         static int Main(string[] args)
         {
@@ -181,7 +177,6 @@ namespace ReqRespServer
                     {
                         return Request.rrCode.E_MALFORMED_DATA;
                     }
-                    reports.Add(body);
                     return Request.rrCode.S_SUCCESS;
 
                 case (uint)ServerRequest.GetStatID:
@@ -215,7 +210,6 @@ namespace ReqRespServer
                     return Request.rrCode.S_SUCCESS;
 
                 case (uint)Request.RequestCode.rrSendMail:
-                    mails.Add(body);
                     extra.AppendFormat("{0}    mail to {1} from {2}: {3}{0}    {4}", Environment.NewLine,
                         Tag(body, "TO"), Tag(body, "FROM"), Tag(body, "SUBJECT"), Tag(body, "BODY"));
                     return Request.rrCode.S_SUCCESS;
@@ -282,7 +276,6 @@ namespace ReqRespServer
                 int start = body.IndexOf("<DATA>"), end = body.LastIndexOf("</DATA>");
                 if (start == -1 || end < start) return Request.rrCode.E_BAD_OR_MISSING_PARAMS;
                 string xml = body.Substring(start + 6, end - start - 6);
-                packages[name + "/" + dexid] = xml;
                 foreach (Match m in Regex.Matches(xml, "<([^ >/]+) t=\"([^\"]*)\">(.*?)</\\1>", RegexOptions.Singleline))
                 {
                     extra.AppendFormat("{0}    {1} = {2}", Environment.NewLine, m.Groups[1].Value, WebUtility.HtmlDecode(m.Groups[3].Value));
@@ -292,7 +285,7 @@ namespace ReqRespServer
             return Request.rrCode.E_UNKNOWN_REQUESTID;
         }
 
-        // Strings as strings, integers as DWORDs, objects as nested elements.
+        // Strings as strings, integers as DWORDs.
         static void WriteObject(XMLArchive arch, JObject obj)
         {
             foreach (JProperty prop in obj.Properties())
@@ -300,13 +293,6 @@ namespace ReqRespServer
                 if (prop.Value.Type == JTokenType.Integer)
                 {
                     arch.WriteToArchive(prop.Name, (uint)prop.Value);
-                }
-                else if (prop.Value.Type == JTokenType.Object)
-                {
-                    using (new XMLStartElement(arch, prop.Name))
-                    {
-                        WriteObject(arch, (JObject)prop.Value);
-                    }
                 }
                 else
                 {
@@ -354,7 +340,6 @@ namespace ReqRespServer
             switch (api)
             {
                 case "ACK_ALERT":
-                    acks.Add(String.Format("ERRID={0} ACKALERTS={1} ACKBY={2}", q["ERRID"], q["ACKALERTS"], q["ACKBY"]));
                     text = "OK";
                     break;
                 case "GET_SERVER_LIST":
@@ -407,12 +392,7 @@ namespace ReqRespServer
                 Reply(ctx, 404, "text/plain", "not found");
                 return String.Format("GET {0} -> 404{1}", ctx.Request.Url.AbsolutePath, cookie);
             }
-            Dictionary<string, string> types = new Dictionary<string, string> {
-                { ".html", "text/html" }, { ".htm", "text/html" }, { ".txt", "text/plain" }, { ".css", "text/css" },
-                { ".js", "application/javascript" }, { ".xml", "text/xml" }, { ".json", "application/json" },
-                { ".png", "image/png" }, { ".jpg", "image/jpeg" }, { ".gif", "image/gif" }, { ".pdf", "application/pdf" } };
-            string type;
-            if (!types.TryGetValue(Path.GetExtension(full).ToLower(), out type)) type = "application/octet-stream";
+            string type = Path.GetExtension(full).ToLower() == ".html" ? "text/html" : "application/octet-stream";
             byte[] bytes = File.ReadAllBytes(full);
             Reply(ctx, 200, type, bytes);
             return String.Format("GET {0} -> 200 {1} ({2} bytes){3}", ctx.Request.Url.AbsolutePath, type, bytes.Length, cookie);

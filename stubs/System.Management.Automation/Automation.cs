@@ -18,13 +18,6 @@ namespace System.Management.Automation
         }
 
         public object BaseObject { get; }
-
-        public override string ToString()
-        {
-            if (BaseObject is object[] items)
-                return string.Join(" ", items);
-            return BaseObject == null ? "" : BaseObject.ToString();
-        }
     }
 
     /// <summary>An error the script raised, as pwsh reported it.</summary>
@@ -42,11 +35,6 @@ namespace System.Management.Automation
         public string FullyQualifiedErrorId { get; }
         public ErrorCategoryInfo CategoryInfo { get; }
         public InvocationInfo InvocationInfo { get; }
-
-        public override string ToString()
-        {
-            return Exception.Message;
-        }
     }
 
     public class ErrorCategoryInfo
@@ -90,7 +78,7 @@ namespace System.Management.Automation
     /// <summary>A pipeline of its own runspace, run in the background by BeginInvoke.</summary>
     public class PowerShell
     {
-        readonly Pipeline pipeline = RunspaceFactory.CreateRunspace().CreatePipeline();
+        readonly Pipeline pipeline = new Runspace().CreatePipeline();
 
         PowerShell()
         {

@@ -21,11 +21,6 @@ namespace System.Management.Automation.Runspaces
 
     public static class RunspaceFactory
     {
-        public static Runspace CreateRunspace()
-        {
-            return new Runspace();
-        }
-
         public static Runspace CreateRunspace(InitialSessionState initialSessionState)
         {
             return new Runspace();

@@ -185,7 +185,7 @@ namespace MiveRex
                 {
                     // this is a RETCODE request - which means that the original process
                     // is polling for status on it's command
-                    string[] args2 = cmd.Split(' ', '|');
+                    string[] args2 = cmd.Split(' ');
 
                     // check for a mismatch (happens sometimes)
                     int nPIDCaller = Convert.ToInt32(args2[1]);
