@@ -2,52 +2,16 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net;
 using System.Reflection;
-using System.Text;
-using System.Threading;
 using ElviRex;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
+using ReqRespDNClient;
 using Xunit;
 
+[Collection("ReqRespDNClient.Request")]
 public class ElviRexTests
 {
-    // A free port of 18200-18299 with a listener on it that answers every request "RC:0" and keeps
-    // the last body (UTF-16LE, as Request sends it); with listen false the port is left closed.
-    static int Listen(bool listen, out HttpListener listener, StringBuilder body)
-    {
-        for (int port = 18200; ; port++)
-        {
-            listener = new HttpListener();
-            listener.Prefixes.Add(String.Format("http://127.0.0.1:{0}/", port));
-            try { listener.Start(); }
-            catch (Exception) when (port < 18299) { continue; }
-            if (!listen) listener.Close();
-            else
-            {
-                HttpListener l = listener;
-                new Thread(() =>
-                {
-                    try
-                    {
-                        while (true)
-                        {
-                            HttpListenerContext ctx = l.GetContext();
-                            string text = new StreamReader(ctx.Request.InputStream, Encoding.Unicode).ReadToEnd();
-                            lock (body) body.Clear().Append(text);
-                            byte[] reply = Encoding.UTF8.GetBytes("RC:0\n");
-                            ctx.Response.OutputStream.Write(reply, 0, reply.Length);
-                            ctx.Response.Close();
-                        }
-                    }
-                    catch (Exception) { }
-                }) { IsBackground = true }.Start();
-            }
-            return port;
-        }
-    }
-
     // Runs ElviRex as the README does, against the sample repository; returns its exit code.
     static int Run(string args)
     {
@@ -80,18 +44,15 @@ public class ElviRexTests
     [Fact]
     public void Job_SendsTheInventoryOfTheComputerAndExits0()
     {
-        StringBuilder body = new StringBuilder();
-        HttpListener listener;
-        int port = Listen(true, out listener, body);
-        string output = Path.GetTempFileName(), log = Path.GetTempFileName();
-        try
+        string body, output = Path.GetTempFileName(), log = Path.GetTempFileName();
+        using (FakeReqRespServer fake = new FakeReqRespServer())
         {
-            Assert.Equal(0, Run(String.Format("-HOST=http://127.0.0.1 -PORT={0} -COMPUTER=WKS-ACCT-07 -CID=7 -LOG={1} -OUTPUT={2}", port, log, output)));
+            Assert.Equal(0, Run(String.Format("-HOST=http://127.0.0.1 -PORT={0} -COMPUTER=WKS-ACCT-07 -CID=7 -LOG={1} -OUTPUT={2}", Request.sPort, log, output)));
+            body = fake.Seen.Last()[1];
         }
-        finally { listener.Close(); }
 
-        Assert.Equal(body.ToString().Trim(), File.ReadAllText(output).Trim());
-        JObject report = Report(body.ToString());
+        Assert.Equal(body.Trim(), File.ReadAllText(output).Trim());
+        JObject report = Report(body);
         Assert.Equal("7", (string)report["compID"]);
         Assert.Equal("WKS-ACCT-07", (string)report["compName"]);
         JToken si = report["system_information"];
@@ -123,17 +84,14 @@ public class ElviRexTests
     {
         // Every query fails with 0x800706BA: the CPU carries that code, the update count is
         // dropped and the report keeps only what does not come from the computer.
-        StringBuilder body = new StringBuilder();
-        HttpListener listener;
-        int port = Listen(true, out listener, body);
-        string log = Path.GetTempFileName();
-        try
+        string body, log = Path.GetTempFileName();
+        using (FakeReqRespServer fake = new FakeReqRespServer())
         {
-            Assert.Equal(0, Run(String.Format("-HOST=http://127.0.0.1 -PORT={0} -COMPUTER=NOSUCH -LOG={1}", port, log)));
+            Assert.Equal(0, Run(String.Format("-HOST=http://127.0.0.1 -PORT={0} -COMPUTER=NOSUCH -LOG={1}", Request.sPort, log)));
+            body = fake.Seen.Last()[1];
         }
-        finally { listener.Close(); }
 
-        JObject report = Report(body.ToString());
+        JObject report = Report(body);
         Assert.Equal("NOSUCH", (string)report["compName"]);
         Assert.Equal("800706BA", (string)report["cpu_information"].Single()["complete_code"]);
         Assert.Null(report["windows_updates"]);
@@ -155,8 +113,7 @@ public class ElviRexTests
     [InlineData("-HOST=http://127.0.0.1 -PORT={0} -COMPUTER=WKS-ACCT-07 -OUTPUT={1}", 4)]   // nothing listening
     public void ExitCodes(string args, int expected)
     {
-        HttpListener listener;
-        int port = Listen(false, out listener, new StringBuilder());
+        int port = MiveRexServer.FreePort(18200);
         string output = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".json");
         Assert.Equal(expected, Run(String.Format(args, port, output)));
         if (args.Contains("-OUTPUT"))

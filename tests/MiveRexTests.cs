@@ -39,7 +39,8 @@ public class MiveRexServer : IDisposable
 
     public string Output { get { lock (output) return output.ToString(); } }
 
-    static int FreePort(int from)
+    // the first port from "from" on that nothing listens on
+    internal static int FreePort(int from)
     {
         for (int port = from; ; port++)
         {
