@@ -12,15 +12,15 @@ using Xunit;
 [Collection("ReqRespDNClient.Request")]
 public class ElviRexTests
 {
-    // Runs ElviRex as the README does, against the sample repository; returns its exit code.
-    static int Run(string args)
+    // Runs ElviRex as the README does, against the sample repository or the one given; returns its exit code.
+    static int Run(string args, string repository = null)
     {
         string root = Repo.Root;
         ProcessStartInfo psi = new ProcessStartInfo("mono", String.Format("\"{0}\" {1}", Path.Combine(root, "out", "ElviRex.exe"), args));
         psi.UseShellExecute = false;
         psi.RedirectStandardOutput = psi.RedirectStandardError = true;
         psi.EnvironmentVariables["PSModulePath"] = Path.Combine(root, "stubs");
-        psi.EnvironmentVariables["WMI_REPOSITORY"] = Path.Combine(root, "stubs", "WMI", "sample-repository.json");
+        psi.EnvironmentVariables["WMI_REPOSITORY"] = repository ?? Path.Combine(root, "stubs", "WMI", "sample-repository.json");
         using (Process p = Process.Start(psi))
         {
             p.StandardError.ReadToEndAsync();
@@ -44,10 +44,14 @@ public class ElviRexTests
     [Fact]
     public void Job_SendsTheInventoryOfTheComputerAndExits0()
     {
-        string body, output = Path.GetTempFileName(), log = Path.GetTempFileName();
+        // a description with a backslash and a line break reaches the server as it is
+        string body, output = Path.GetTempFileName(), log = Path.GetTempFileName(), repository = Path.GetTempFileName();
+        JObject computers = JObject.Parse(File.ReadAllText(Path.Combine(Repo.Root, "stubs", "WMI", "sample-repository.json")));
+        computers["WKS-ACCT-07"]["root\\cimv2"]["Win32_ComputerSystem"][0]["Description"] = "Accounting\\Desk 7\r\nFloor 2";
+        File.WriteAllText(repository, computers.ToString());
         using (FakeReqRespServer fake = new FakeReqRespServer())
         {
-            Assert.Equal(0, Run(String.Format("-HOST=http://127.0.0.1 -PORT={0} -COMPUTER=WKS-ACCT-07 -CID=7 -LOG={1} -OUTPUT={2}", Request.sPort, log, output)));
+            Assert.Equal(0, Run(String.Format("-HOST=http://127.0.0.1 -PORT={0} -COMPUTER=WKS-ACCT-07 -CID=7 -LOG={1} -OUTPUT={2}", Request.sPort, log, output), repository));
             body = fake.Seen.Last()[1];
         }
 
@@ -57,6 +61,7 @@ public class ElviRexTests
         Assert.Equal("WKS-ACCT-07", (string)report["compName"]);
         JToken si = report["system_information"];
         Assert.Equal("Dell Inc.", (string)si["manufacturer"]);
+        Assert.Equal("Accounting\\Desk 7\r\nFloor 2", (string)si["description"]);
         Assert.Equal("64-bit", (string)si["os_architecture"]);
         Assert.Equal("2026-12-01T07:15:02", (string)si["last_boot_up_time"]);
         Assert.Equal(34213822464UL, (ulong)si["total_physical_memory"]);
@@ -132,8 +137,7 @@ public class ElviRexTests
 
     [Theory]
     [InlineData("say \"hi\"", "say 'hi'")]
-    [InlineData("C:\\Temp\\a", "C:\\\\Temp\\\\a")]
-    [InlineData("a\r\nb\nc", "a\\r\\nb\\nc")]
+    [InlineData("C:\\Temp\r\nb", "C:\\Temp\r\nb")]
     [InlineData(null, "")]
     public void CleanUpString(string text, string expected)
     {

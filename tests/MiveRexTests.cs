@@ -248,6 +248,24 @@ public class MiveRexTests : IClassFixture<MiveRexServer>
         Assert.Contains("API ACK_ALERT [?API=ACK_ALERT&ERRID=90210&ACKALERTS=1&ACKBY=PSHELL_ACT]", srv.Output);
     }
 
+    // a computer ID above 32767 still selects its computer's monitor list, from a monitor and from an action
+    [Fact]
+    public void MonitorListOfAComputerAbove32767()
+    {
+        XMLArchive mon = new XMLArchive(eXMLArchiveMode.xamWRITE), act = new XMLArchive(eXMLArchiveMode.xamWRITE);
+        mon.WriteToArchive("COMPNAME", "BIGCID");
+        mon.WriteToArchive("CID", 40000u);
+        mon.WriteToArchive("SCRIPT", "$mon.GetMonitorList()");
+        act.WriteToArchive("compID", 40000u);
+        act.WriteToArchive("SCRIPT", "$act.GetMonitorList()");
+        string text, log;
+        using (FakeReqRespServer fake = new FakeReqRespServer("RC:0\n" + mon.GetXML(), "<monitors/>", "RC:0\n", "RC:0\n" + act.GetXML(), "<monitors/>"))
+        {
+            Assert.Equal(new uint[] { 0, 0 }, srv.Run(Request.sPort, out text, out log, "PSHELL_MON|-DEXID=5", "PSHELL_ACT|-DEXID=5"));
+            Assert.Equal(2, fake.Seen.Count(s => s[0].Contains("API=GET_MONITOR_INFO&CID=40000&")));
+        }
+    }
+
     // a device that failed to open is released, so no finalizer closes it later and takes the helper down
     [Fact]
     public void PlayWaveEndsThroughItsHandlerAndRocketFiresAfter()

@@ -1,7 +1,9 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Security.Authentication;
+using Newtonsoft.Json.Linq;
 using VMWareClient;
 using Xunit;
 
@@ -51,6 +53,28 @@ public class VMWareClientTests
 
         srv.Logout();
         srv.Disconnect();
+    }
+
+    // a host with no virtual machines answers null and counts none; a host gone after the login fails with its web error
+    [Fact]
+    public void NoVirtualMachinesCountNoneAndAHostGoneFailsWithItsWebError()
+    {
+        string log = "", inventory = Path.GetTempFileName();
+        JObject hosts = JObject.Parse(File.ReadAllText(Environment.GetEnvironmentVariable("VIM_INVENTORY")));
+        hosts["esx02.lab.local"]["vms"] = new JArray();
+        File.WriteAllText(inventory, hosts.ToString());
+        Environment.SetEnvironmentVariable("VIM_INVENTORY", inventory);
+        VMWareHost srv = new VMWareHost("esx02.lab.local");
+        srv.Connect();
+        srv.Login("root", "Esx02Pass", ref log);
+        srv.QueryVariableHostInformation(ref log);
+        srv.QueryVirtualMachineInformation(ref log);
+        Assert.Equal(new int?[] {0, 0}, new[] {srv.VirtualMachineCount, srv.RunningVirtualMachineCount});
+
+        File.WriteAllText(inventory, "{}");
+        Assert.Throws<WebException>(() => srv.QueryStaticHostInformation(ref log));
+        Assert.Throws<WebException>(() => srv.QueryVariableHostInformation(ref log));
+        Assert.Throws<WebException>(() => srv.QueryVirtualMachineInformation(ref log));
     }
 
     [Fact]

@@ -167,7 +167,7 @@ namespace ElviRex
             try
             {
                 // This constructor overwrites any existing file; a failure leaves no output and is
-                // silently ignored.
+                // logged as an error.
                 StreamWriter writer = new StreamWriter(jsonOutFile);
                 writer.WriteLine(stJSONOutput);
                 writer.Flush();
@@ -177,6 +177,7 @@ namespace ElviRex
             catch (Exception e)
             {
                 string err = e.ToString();
+                Logging(LoggingCodes.LOGGING_ERROR, e, "Exception recordJSONFile", ref logErrorToFile, ref logLocation);
             }
         }
 

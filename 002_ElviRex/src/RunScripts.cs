@@ -617,6 +617,8 @@ namespace ElviRex
             catch (Exception e)
             {
                 Constants.Logging("ERROR:", e, "Exception LoadRunScript", ref logging, ref logLocation);
+                // Close the PowerShell Session the script failed in
+                ClosePipeLine();
             }
 
             return objsArray;
@@ -1908,7 +1910,8 @@ namespace ElviRex
         {
             try
             {
-                dropDeadTimer.Close();
+                // the parent may close before StartTimers has made the timer
+                if (null != dropDeadTimer) dropDeadTimer.Close();
                 Constants.Logging("NORMAL:", null, string.Format("Parent Closing Application on {0} [{1}]", requestedComp.ToUpper(), GetTimerValue()), ref logging, ref logLocation);
                 CloseApp();
             }
@@ -2005,13 +2008,8 @@ namespace ElviRex
                     sb = sb.Replace("\"", "'");
                     text = sb.ToString();
                 }
-                // Backslashes must be doubled before CR and LF are turned into \r and \n text, or
-                // the backslashes added for those escapes would be doubled too. For example
-                // C:\Temp becomes C:\\Temp, a value a"b becomes a'b, and a line break becomes the
-                // two characters \n.
-                text = text.Replace("\\", "\\\\");
-
-                text = text.Replace("\r\n", "\\r\\n").Replace("\r", "\\r").Replace("\n", "\\n");
+                // A value a"b becomes a'b. Backslashes and line breaks stay as they are: the JSON
+                // serializer escapes them.
             }
             catch (Exception e)
             {

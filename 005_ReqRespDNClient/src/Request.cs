@@ -606,7 +606,9 @@ namespace ReqRespDNClient
                         }
                         catch (Exception dummyE)
                         {
+                            // keep the log as it is when it could not be copied
                             dummyE.ToString();
+                            throw;
                         }
                         theFileInfo.Delete();
                         theFileInfo = new FileInfo(sLogFilePath + ".tmp");

@@ -293,7 +293,7 @@ namespace ReqRespDNClient
         public void WriteToArchive(String name, String val)
         {
             String theXMLElement = "";
-            BuildValueFromPieces(ref theXMLElement, name, "string", XMLEscape(val.ToString()));
+            BuildValueFromPieces(ref theXMLElement, name, "string", XMLEscape(val));
             AppendElement(theXMLElement);
         }
         public void WriteToArchive(String name, int val)

@@ -19,9 +19,8 @@ namespace MiveRex
             {
                 String debugSearchTag = "APICalls-AcknowledgeAlert";
                 Request req = new Request();
-                // ackedBy is concatenated without URL encoding, so '&' or '=' in it adds or breaks
-                // query parameters.
-                if ( !req.SendExternalAPIRequest ( "ACK_ALERT", "&ERRID=" + errID + "&ACKALERTS=" + ackAlerts+ "&ACKBY=" + ackedBy, ref result, false, debugSearchTag))
+                // ackedBy is URL encoded, so '&' or '=' in it stays part of its value.
+                if ( !req.SendExternalAPIRequest ( "ACK_ALERT", "&ERRID=" + errID + "&ACKALERTS=" + ackAlerts+ "&ACKBY=" + System.Web.HttpUtility.UrlEncode(ackedBy), ref result, false, debugSearchTag))
                 { 
                     Request.RecordErrMsg(debugSearchTag, String.Format("Failed to Acknowledge Alert. [Error ID:{0}; Acknowledge By:{1}]", errID, ackedBy));
                     result += String.Format("Failed to Acknowledge Alert. [Error ID:{0}; Acknowledge By:{1}]", errID, ackedBy);
@@ -150,8 +149,10 @@ namespace MiveRex
             }
             catch (System.Exception sysE)
             {
-                // Malformed XML from LoadXml also ends up here, leaving mainList unchanged.
+                // Malformed XML from LoadXml also ends up here. As with a failed call, the error
+                // text goes into mainList as one more key with a null value.
                 String error = sysE.ToString();
+                mainList[String.Format("Failed to read API {0} list. {1}", xmlSearchTag, sysE.Message)] = null;
             }
         }
     }

@@ -394,11 +394,9 @@ namespace MiveRex
         {
             Hashtable retVal = new Hashtable();
 
-            // -1 selects the alert's computer. Convert.ToInt16 throws OverflowException when the
-            // ID is above 32767, and that happens outside the try block, so the exception reaches
-            // the script.
+            // -1 selects the alert's computer.
             if (compID == -1)
-                compID = Convert.ToInt16(this.MachineID);
+                compID = Convert.ToInt32(this.MachineID);
 
             try
             {

@@ -306,10 +306,9 @@ namespace MiveRex
         public System.Collections.Hashtable GetMonitorList(int compID = -1)
         {
             System.Collections.Hashtable hashtable = new System.Collections.Hashtable();
-            // Convert.ToInt16 throws OverflowException when MachineID is above 32767, and that
-            // throw happens before the try below.
+            // -1 selects this monitor's computer.
             if(compID == -1)
-                compID = Convert.ToInt16(MachineID);
+                compID = Convert.ToInt32(MachineID);
             try
             {
                 APICalls apiCalls = new APICalls();

@@ -327,12 +327,12 @@ namespace MiveRex
                                 {
                                     if (false == bWithinQuotes)
                                     {
-                                        if ((i - ncs) > 1)
+                                        if ((i - ncs) > 0)
                                         {
                                             string args = s.Substring(ncs, i - ncs);
                                             lFixedArgs.Add(args);
-                                            ncs = i + 1;
                                         }
+                                        ncs = i + 1;
                                     }
                                     break;
                                 }
@@ -341,7 +341,7 @@ namespace MiveRex
 
                         i++;
                     }
-                    if ((i - ncs) > 1)
+                    if ((i - ncs) > 0)
                     {
                         string args = s.Substring(ncs, i - ncs);
                         lFixedArgs.Add(args);
@@ -676,6 +676,7 @@ namespace MiveRex
             // Get the file to play and the mapped drive
             string fileToPlay = "";
             IWavePlayer device = null;
+            WaveStream reader = null;
             try
             {
                 // get the file
@@ -701,7 +702,7 @@ namespace MiveRex
                 }
 
                 // create a file reader for an audio file stream
-                WaveStream reader = new WaveFileReader(fileToPlay);
+                reader = new WaveFileReader(fileToPlay);
 
                 // convert to a standard bit stream if it's not one
                 if (reader.WaveFormat.Encoding != WaveFormatEncoding.Pcm)
@@ -745,11 +746,12 @@ namespace MiveRex
             {
                 Request.RecordErrMsg("Helper.HandlePlayWaveRequest", string.Format("Exception: {0}, Stack={1}, filename={2}", 
                     e.Message, e.StackTrace, fileToPlay));
-                // release the device that failed to play
+                // release the device that failed to play and the file it was to play
                 if (null != device)
                 {
                     try { device.Dispose(); } catch (Exception) { }
                 }
+                if (null != reader) reader.Dispose();
                 return 0x80000008u;
             }
         }
@@ -926,7 +928,7 @@ namespace MiveRex
 
                             case (1):
                             {
-                                int n = urlToPrint.LastIndexOf('\\');
+                                int n = urlToPrint.LastIndexOf('/');
                                 string sBase = urlToPrint.Substring(0, n + 1);
                                 TimeSpan ts;
                                 string sHTML = DownloadPage(urlToPrint, out ts);
@@ -996,7 +998,7 @@ namespace MiveRex
 
                             case (1):
                             {
-                                int n = urlToPrint.LastIndexOf('\\');
+                                int n = urlToPrint.LastIndexOf('/');
                                 string sBase = urlToPrint.Substring(0, n+1);
                                 TimeSpan ts;
                                 string sHTML = DownloadPage(urlToPrint, out ts);
@@ -1024,7 +1026,7 @@ namespace MiveRex
             }
 
             // mark the job as finished and remember output location if success
-            status.finishedTime = DateTime.Now;
+            if (0 == retCode) status.finishedTime = DateTime.Now;
             status.bInProgress = false;
             lock (m_pdfInProgress)
             {

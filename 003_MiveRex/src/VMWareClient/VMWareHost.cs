@@ -215,13 +215,14 @@ namespace VMWareClient
             {
                 hostSystemContent = RetrieveProperties(new PropertyFilterSpec[] {propertyFilterSpec});
                 if (null == hostSystemContent)
-                    log += "\r\nQueryVariableHostInformation got null properties";
+                    throw new InvalidOperationException("QueryVariableHostInformation got null properties");
             }
             catch (WebException e)
             {
                 log += string.Format("\r\nQueryVariableHostInformation exception: {0} - {1}", e.Message, e.StackTrace);
                 if (e.Message == "The operation has timed out")
                     throw new TimeoutException();
+                throw;
             }
 
             PopulateVariableHostInformation(hostSystemContent[0], ref log);
@@ -247,12 +248,15 @@ namespace VMWareClient
             try
             {
                 hostSystemContent = RetrieveProperties(new[] {propertyFilterSpec});
+                if (null == hostSystemContent)
+                    throw new InvalidOperationException("QueryStaticHostInformation got null properties");
             }
             catch (WebException e)
             {
                 log += string.Format("\r\nQueryStaticHostInformation exception: {0} {1}", e.Message, e.StackTrace);
                 if (e.Message == "The operation has timed out")
                     throw new TimeoutException();
+                throw;
             }
 
             PopulateStaticHostInformation(hostSystemContent[0], ref log);
@@ -389,9 +393,11 @@ namespace VMWareClient
                 log += string.Format("\r\nQueryVirtualMachineInformation exception: {0} {1}", e.Message, e.StackTrace);
                 if (e.Message == "The operation has timed out")
                     throw new TimeoutException();
+                throw;
             }
 
-            PopulateVirtualMachineInformation(hostSystemContent, ref log);
+            // a host with no virtual machines answers with null
+            PopulateVirtualMachineInformation(hostSystemContent ?? new ObjectContent[0], ref log);
         }
 
         private void PopulateVirtualMachineInformation(IEnumerable<ObjectContent> virtualMachineContent, ref string log)
@@ -814,6 +820,7 @@ namespace VMWareClient
                 log += string.Format("\r\nLogin exception: {0} {1}", e.Message, e.StackTrace);
                 if (e.Detail.FirstChild.Name == "InvalidLoginFault")
                     throw new AuthenticationException("Username or password incorrect.");
+                throw;
             }
         }
 
@@ -865,9 +872,11 @@ namespace VMWareClient
         {
             if (_service != null)
             {
+                Logout();
                 _service.Dispose();
                 _service = null;
                 _sic = null;
+                _svcRef = null;
             }
         }
 
