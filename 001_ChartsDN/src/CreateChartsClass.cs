@@ -225,8 +225,8 @@ namespace ChartsDN
             step = "deserialize chartinfo";
             XmlNode chartNode = myXmlDocument.SelectSingleNode("chartReq/chartInfo");
             XmlNodeReader infoReader = new XmlNodeReader(chartNode);
-            XmlSerializer ser2 = new XmlSerializer(typeof(ChartInfo));                
-            ci = (ChartInfo)ser2.Deserialize(infoReader);
+            XmlSerializer infoSerializer = new XmlSerializer(typeof(ChartInfo));                
+            ci = (ChartInfo)infoSerializer.Deserialize(infoReader);
             infoReader.Close(); 
 
             chartNode = null;
@@ -434,16 +434,16 @@ namespace ChartsDN
             if ((int)eGraphType.gtUPTIME == ci.chartType ||
                 (int)eGraphType.gtBAR == ci.chartType)
             {
-                bool noRows = true;
+                bool singleRowsOnly = true;
                 foreach (PADataSet dataSet in dataSetsArray)
                 {
                     if (dataSet.Rows.Length > 1)
                     {
-                        noRows = false;
+                        singleRowsOnly = false;
                         break;
                     }
                 }
-                if (noRows)
+                if (singleRowsOnly)
                 {
                     chart1.XAxis.DefaultTick.Label.Text = "";
                 }
@@ -489,7 +489,7 @@ namespace ChartsDN
             return true;
         }
 
-        dotnetCHARTING.WinForms.Series GetSeriesFromDataSet(string seriesName, PARow[]dataSet2, ChartInfo ci, ref double highestVal, ref double lowestVal)
+        dotnetCHARTING.WinForms.Series GetSeriesFromDataSet(string seriesName, PARow[] rows, ChartInfo ci, ref double highestVal, ref double lowestVal)
         {
             dotnetCHARTING.WinForms.Series s = new dotnetCHARTING.WinForms.Series();
             s.Name = seriesName;
@@ -520,9 +520,9 @@ namespace ChartsDN
 
             int dataCol = 0;  
 
-            if (0 < dataSet2.GetLength(0))
+            if (0 < rows.GetLength(0))
             {
-                PARow row = dataSet2[0];
+                PARow row = rows[0];
                 int colInfosLen = ci.ColumnInfos.GetLength(0);
                 int colInfo = 0;
                 for (int fieldI = 0; fieldI < row.Fields.GetLength(0); ++fieldI, ++colInfo)
@@ -553,7 +553,7 @@ namespace ChartsDN
                 }
             }
 
-            foreach (PARow row in dataSet2)
+            foreach (PARow row in rows)
             {
                 PAField field = row.Fields[dataCol]; 
                 dotnetCHARTING.WinForms.Element e = new dotnetCHARTING.WinForms.Element();
