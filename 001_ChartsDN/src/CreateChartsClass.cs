@@ -303,7 +303,7 @@ namespace ChartsDN
                 Thread.Sleep(TimeSpan.FromMilliseconds(100)); 
                 string seriesName = dataSet.dataSetTitle;
 
-                if (2 == ci.chartType)
+                if ((int)eGraphType.gtPIE == ci.chartType)
                 {                    
                     foreach(PARow r in dataSet.Rows)
                     {
