@@ -84,8 +84,7 @@ namespace ChartsDN
 
         public bool RoundTripPingTest(string input, int iInput, ref string output)
         {
-            string stOutput = String.Format("{0} {1}", input, iInput);
-            output = stOutput;
+            output = String.Format("{0} {1}", input, iInput);
             return true;
         }
 
@@ -560,7 +559,7 @@ namespace ChartsDN
                 double value = 0;
                 try
                 {
-                    switch ((int)field.dataType)
+                    switch (field.dataType)
                     {
                         case (int)eSQLDataType.sdtDOUBLE:
                             value = Double.Parse(field.val, CultureInfo.InvariantCulture);
@@ -583,7 +582,7 @@ namespace ChartsDN
 
                 if ((int)eColumnDisplayType.cdtBYTES == ci.ColumnInfos[dataCol].displayHint)
                 {
-                    switch((int)ci.yAxisUnit)
+                    switch(ci.yAxisUnit)
                     {
                         case (int)eUnits.uEB:
                             value /= 1152921504606846976.0;
@@ -628,7 +627,7 @@ namespace ChartsDN
                 else
                 {
                     PAField tempField = row.Fields[0]; 
-                    switch ((int)tempField.dataType)
+                    switch (tempField.dataType)
                     {
                         case (int)eSQLDataType.sdtUNKNOWN:
                         case (int)eSQLDataType.sdtBLOB:
@@ -652,8 +651,7 @@ namespace ChartsDN
 
         DateTime DateTimeFromtimet64UTC(long time64t)
         {
-            DateTime myDateTime = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddSeconds(time64t);
-            return myDateTime;
+            return new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc).AddSeconds(time64t);
         } 
     }
 }

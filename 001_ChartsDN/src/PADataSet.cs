@@ -55,9 +55,8 @@ namespace ChartsDN
                 
                 if (value == null) return;
 
-                PAField [] f = value;
                 fieldList.Clear();
-                foreach (PAField i in f)
+                foreach (PAField i in value)
                 {
                     fieldList.Add(i); 
                 }
