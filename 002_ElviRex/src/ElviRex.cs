@@ -15,10 +15,10 @@ namespace ElviRex
         public UInt16? total_count;
         public bool IsThereData {
             get {
-                // Casting a UInt16? to int? keeps null as null, so only an unset count reports no
+                // Converting a UInt16? to int? keeps null as null, so only an unset count reports no
                 // data; a count of zero still counts as data.
-                int? joe = (int?)total_count;
-                if (joe == null) return false;
+                int? count = total_count;
+                if (count == null) return false;
                 else return true;
             }
         }

@@ -11,13 +11,13 @@ namespace ElviRex
                 // Any exception from the scripts ends the process with exit code 7; normal
                 // completion returns 0.
                 RunScripts runScripts = new RunScripts();
-                String stJSONDiag = runScripts.StartScripts();
+                runScripts.StartScripts();
 
             }
             catch (Exception e)
             {
                 String stTemp = e.ToString();
-                Environment.Exit(7); // General Error was 7
+                Environment.Exit(Convert.ToInt16(RunScripts.ExitCode.EXIT_CODE_MAIN_EXCEPTION)); // General Error was 7
             }
         }
     }
