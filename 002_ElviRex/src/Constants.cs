@@ -54,7 +54,6 @@ namespace ElviRex
         // Method to assist with logging
         public static void Logging(string level, Exception ex, string message, ref bool logging, ref string logfile)
         {
-            string temp = "";
             try
             {
                 // Each call overwrites the shared file settings, so the last caller decides
@@ -109,7 +108,7 @@ namespace ElviRex
                 int nManagedThreadID = Thread.CurrentThread.ManagedThreadId;
                 // Ids are zero padded to five digits, so thread 7 prints as 00007; larger ids
                 // print in full.
-                tempErrorString = temp + String.Format("{0}, TID:{1}, PID:{2}, {3}", dateTime, nManagedThreadID.ToString("00000"), currentProcess.Id.ToString("00000"), buf.ToString());
+                tempErrorString = String.Format("{0}, TID:{1}, PID:{2}, {3}", dateTime, nManagedThreadID.ToString("00000"), currentProcess.Id.ToString("00000"), buf.ToString());
 
                 // Errors raised while writing are swallowed by the catch below, so a bad log path
                 // never reaches the caller.
@@ -214,9 +213,9 @@ namespace ElviRex
                 {
                     // The double quote becomes a single quote, so a message like say "hi" becomes
                     // say 'hi'.
-                    StringBuilder placeholder = new StringBuilder(text);
-                    placeholder = placeholder.Replace("\"", "'");
-                    text = placeholder.ToString();
+                    StringBuilder sb = new StringBuilder(text);
+                    sb = sb.Replace("\"", "'");
+                    text = sb.ToString();
                 }
 
                 // change any backward slash to a double slash
