@@ -428,7 +428,7 @@ namespace ElviRex
             Constants.Logging("NORMAL:", null, string.Format("Starting PutParametersUsingTicket on {0} [{1}]", requestedComp.ToUpper(), GetTimerValue()), ref logging, ref logLocation);
             try
             {
-                ReturnFileCode retFileCode = ReturnFileCode.FILE_CODE_ERROR; ;
+                ReturnFileCode retFileCode = ReturnFileCode.FILE_CODE_ERROR;
 
                 retFileCode = BuildReturnString(ref data);
                 switch (retFileCode)
@@ -549,8 +549,7 @@ namespace ElviRex
             {
                 Constants.Logging("DEB:", null, "Starting LoadRunScript", ref bDebugLogging, ref logLocation);
 
-                string line;
-                StringBuilder stringBuilder = new StringBuilder();
+                string script;
                 LoggingScripts logger = new LoggingScripts();
 
                 // Open the PowerShell Session
@@ -566,13 +565,13 @@ namespace ElviRex
                 pipeLine.Commands.AddScript("$computername='" + CodeGeneration.EscapeSingleQuotedStringContent(requestedComp) + "'");
 
                 // Read in the script, run it, and retrieve the results as an object
-                line = sr.ReadToEnd();
+                script = sr.ReadToEnd();
                 // Both scripts go into one pipeline. AddScript without local scope runs in the
                 // runspace's global scope, so $computername set by the first script is visible to
                 // the resource script added here. The name is escaped with
                 // EscapeSingleQuotedStringContent, so a quote in it stays inside the single-quoted
                 // literal.
-                pipeLine.Commands.AddScript(line);
+                pipeLine.Commands.AddScript(script);
                 Constants.Logging("DEB:", null, "Pipeline Commands read in", ref bDebugLogging, ref logLocation);
                 // Invoke returns a materialized Collection, so the results stay usable after
                 // ClosePipeLine disposes the pipeline below.
@@ -589,13 +588,13 @@ namespace ElviRex
                         var value = pipeLine.Error.Read() as PSObject;
                         if (value != null)
                         {
-                            var r = value.BaseObject as ErrorRecord;
-                            if (r != null)
+                            var errorRecord = value.BaseObject as ErrorRecord;
+                            if (errorRecord != null)
                             {
-                                stringb.AppendLine(r.InvocationInfo.MyCommand.Name + " : " + r.Exception.Message);
-                                stringb.AppendLine(r.InvocationInfo.PositionMessage);
-                                stringb.AppendLine(string.Format("+ CategoryInfo: {0}", r.CategoryInfo));
-                                stringb.AppendLine(string.Format("+ FullyQualifiedErrorId: {0}", r.FullyQualifiedErrorId));
+                                stringb.AppendLine(errorRecord.InvocationInfo.MyCommand.Name + " : " + errorRecord.Exception.Message);
+                                stringb.AppendLine(errorRecord.InvocationInfo.PositionMessage);
+                                stringb.AppendLine(string.Format("+ CategoryInfo: {0}", errorRecord.CategoryInfo));
+                                stringb.AppendLine(string.Format("+ FullyQualifiedErrorId: {0}", errorRecord.FullyQualifiedErrorId));
                             }
                         }
                     }
@@ -636,25 +635,24 @@ namespace ElviRex
             {
                 Constants.Logging("DEB:", null, "Starting LoadRunScript", ref bDebugLogging, ref logLocation);
 
-                string line;
-                StringBuilder stringBuilder = new StringBuilder();
+                string script;
 
                 // Read in the script to run
                 StreamReader sr = new StreamReader(System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceStream(fileName));
 
                 // Start a new empty PowerShell session
-                PowerShell logScript = PowerShell.Create().AddScript("$computername='" + CodeGeneration.EscapeSingleQuotedStringContent(requestedComp) + "'");
+                PowerShell powerShell = PowerShell.Create().AddScript("$computername='" + CodeGeneration.EscapeSingleQuotedStringContent(requestedComp) + "'");
 
-                line = sr.ReadToEnd();
-                logScript.Commands.AddScript(line);
+                script = sr.ReadToEnd();
+                powerShell.Commands.AddScript(script);
                 Constants.Logging("DEB:", null, "Pipeline Commands read in", ref bDebugLogging, ref logLocation);
 
-                IAsyncResult results = logScript.BeginInvoke();
+                IAsyncResult results = powerShell.BeginInvoke();
                 // WaitOne returns after at most 240000 ms (4 minutes). EndInvoke then waits for
                 // the script to finish if it has not.
                 results.AsyncWaitHandle.WaitOne(240000, true);
 
-                foreach (PSObject outputLine in logScript.EndInvoke(results))
+                foreach (PSObject outputLine in powerShell.EndInvoke(results))
                 {
                     if (outputLine != null)
                     {
@@ -925,10 +923,10 @@ namespace ElviRex
                                         // ParseCIM returns DateTime.MinValue on any failure, and
                                         // the field is then sent as null. Otherwise the "s" format
                                         // gives yyyy-MM-ddTHH:mm:ss with no offset.
-                                        DateTime newDate = ParseCIM(item);
-                                        if (newDate != DateTime.MinValue)
+                                        DateTime bootDate = ParseCIM(item);
+                                        if (bootDate != DateTime.MinValue)
                                         {
-                                            si.last_boot_up_time = newDate.ToString("s");
+                                            si.last_boot_up_time = bootDate.ToString("s");
                                         }
                                         else
                                         {
@@ -937,10 +935,10 @@ namespace ElviRex
                                         break;
 
                                     case "local_date_time":
-                                        DateTime newDate2 = ParseCIM(item);
-                                        if (newDate2 != DateTime.MinValue)
+                                        DateTime localDate = ParseCIM(item);
+                                        if (localDate != DateTime.MinValue)
                                         {
-                                            si.local_date_time = newDate2.ToString("s");
+                                            si.local_date_time = localDate.ToString("s");
                                         }
                                         else
                                         {
@@ -1796,8 +1794,8 @@ namespace ElviRex
                     if (bi.IsThereData)
                     {
                         returnJSONString2 += bioInfoHeader;
-                        string strAI = ConverterObjectToJson(bi);
-                        returnJSONString2 += strAI;
+                        string strBI = ConverterObjectToJson(bi);
+                        returnJSONString2 += strBI;
                     }
                 }
                 // errorLog is written between double quotes without further escaping.
