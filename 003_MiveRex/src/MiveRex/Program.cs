@@ -185,10 +185,10 @@ namespace MiveRex
                 {
                     // this is a RETCODE request - which means that the original process
                     // is polling for status on it's command
-                    string[] args2 = cmd.Split(' ');
+                    string[] retCodeWords = cmd.Split(' ');
 
                     // check for a mismatch (happens sometimes)
-                    int nPIDCaller = Convert.ToInt32(args2[1]);
+                    int nPIDCaller = Convert.ToInt32(retCodeWords[1]);
                     if (nPIDCaller != Process.GetCurrentProcess().Id)
                     {
                         // we got a command for someone else
@@ -200,10 +200,10 @@ namespace MiveRex
                     }
 
                     // get the retval
-                    string[] args3 = cmd.Split('|');
-                    if (args3.Length > 1)
+                    string[] retCodeParts = cmd.Split('|');
+                    if (retCodeParts.Length > 1)
                     {
-                        uint nReturnCodeCallerKey = Convert.ToUInt32(args3[1]);
+                        uint nReturnCodeCallerKey = Convert.ToUInt32(retCodeParts[1]);
                         lock (m_returnValues)
                         {
                             if (m_returnValues.ContainsKey(nReturnCodeCallerKey)) nReturnCodeKey = m_returnValues[nReturnCodeCallerKey];
@@ -297,14 +297,14 @@ namespace MiveRex
                     // dispatch the call based on the command
                     cmd = p.cmd;
                     int iPipe = cmd.IndexOf('|');
-                    string[] args1 = new string[2];
-                    args1[0] = cmd.Substring(0, iPipe);
-                    args1[1] = cmd.Substring(iPipe + 1, cmd.Length - (iPipe + 1));
+                    string[] cmdParts = new string[2];
+                    cmdParts[0] = cmd.Substring(0, iPipe);
+                    cmdParts[1] = cmd.Substring(iPipe + 1, cmd.Length - (iPipe + 1));
 
                     // parse all the arguments into a list, so they are proper for CommandLine
                     List<string> lFixedArgs = new List<string>();
-                    string s = args1[1];
-                    int ncs = 0;
+                    string s = cmdParts[1];
+                    int nArgStart = 0;
                     int i = 0;
                     int iEnd = s.Length;
                     bool bWithinQuotes = false;
@@ -327,12 +327,11 @@ namespace MiveRex
                                 {
                                     if (false == bWithinQuotes)
                                     {
-                                        if ((i - ncs) > 0)
+                                        if ((i - nArgStart) > 0)
                                         {
-                                            string args = s.Substring(ncs, i - ncs);
-                                            lFixedArgs.Add(args);
+                                            lFixedArgs.Add(s.Substring(nArgStart, i - nArgStart));
                                         }
-                                        ncs = i + 1;
+                                        nArgStart = i + 1;
                                     }
                                     break;
                                 }
@@ -341,20 +340,19 @@ namespace MiveRex
 
                         i++;
                     }
-                    if ((i - ncs) > 0)
+                    if ((i - nArgStart) > 0)
                     {
-                        string args = s.Substring(ncs, i - ncs);
-                        lFixedArgs.Add(args);
+                        lFixedArgs.Add(s.Substring(nArgStart, i - nArgStart));
                     }
                     Arguments cmdLine = new Arguments(lFixedArgs.ToArray());
 
                     // log the request
                     Request.RecordErrMsg("Helper.ProcessReq Start", 
-                        string.Format("{0}, retKey:{1}", args1[0], p.returnCodeKey));
+                        string.Format("{0}, retKey:{1}", cmdParts[0], p.returnCodeKey));
 
                     // process based on command type
                     uint retToCaller = 0;
-                    switch (args1[0])
+                    switch (cmdParts[0])
                     {
                         case "CHART":
                             retToCaller = HandleChartRequest(cmdLine);
@@ -396,7 +394,7 @@ namespace MiveRex
 
                         default:
                             {
-                                string msg = string.Format("Unrecognized command: {0} from string {1}", args1[0], cmd);
+                                string msg = string.Format("Unrecognized command: {0} from string {1}", cmdParts[0], cmd);
                                 Request.RecordErrMsg("MiveRex:ProcessReq", msg);
                                 retToCaller = 0xFFFFFFFE; 
                                 break;
@@ -404,7 +402,7 @@ namespace MiveRex
                     }
 
                     Request.RecordErrMsg("Helper.ProcessReq Finished", 
-                        string.Format("{0}, retKey:{1}, retVal:{2}", args1[0], p.returnCodeKey, retToCaller));
+                        string.Format("{0}, retKey:{1}, retVal:{2}", cmdParts[0], p.returnCodeKey, retToCaller));
 
                     // set the return code, which the calling process polls for via command 'RETCODE'
                     lock (m_returnValues)
@@ -421,12 +419,12 @@ namespace MiveRex
                     Request.RecordErrMsg("Helper.ProcessReq", string.Format("req={0}\r\nmsg={1}\r\nstack={2}", MaskPassword(cmd), e.Message, e.StackTrace));
                     lock (m_returnValues)
                     {
-                        m_returnValues[p.returnCodeKey] = (uint)EXCEPTION_RET_CODE;
+                        m_returnValues[p.returnCodeKey] = EXCEPTION_RET_CODE;
                     }
                 }
             }
             else
-                Request.RecordErrMsg("Helper.ProcessReq", string.Format("Got NULL params"));
+                Request.RecordErrMsg("Helper.ProcessReq", "Got NULL params");
 
             Interlocked.Decrement(ref inProgressRequests);
         }
@@ -799,7 +797,7 @@ namespace MiveRex
             try
             {
                 HttpWebRequest httpWebRequest = (HttpWebRequest)WebRequest.Create(url);
-                httpWebRequest.UserAgent = string.Format("Mozilla/4.0 (compatible; MSIE+9.0; PA_ReqRespDN)");
+                httpWebRequest.UserAgent = "Mozilla/4.0 (compatible; MSIE+9.0; PA_ReqRespDN)";
                 httpWebRequest.CachePolicy = new RequestCachePolicy(RequestCacheLevel.NoCacheNoStore);
                 httpWebRequest.KeepAlive = false;
                 httpWebRequest.Timeout = 30000; // 30s
@@ -841,20 +839,20 @@ namespace MiveRex
             while (true)
             {
                 status = new ReportStatus();
-                bool bInProgress = false;
+                bool bFirstAsk = false;
                 lock (m_pdfInProgress)
                 {
                     if (m_pdfInProgress.ContainsKey(sKey)) status = m_pdfInProgress[sKey];
                     else
                     {
-                        bInProgress = true;
+                        bFirstAsk = true;
                         status.bInProgress = true;
                         status.outputLocation = fileName;
                         m_pdfInProgress.Add(sKey, status);
                     }
                 }
 
-                if (bInProgress)
+                if (bFirstAsk)
                 {
                     // no status -- this is the first ask
                     break;
