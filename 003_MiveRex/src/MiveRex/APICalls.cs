@@ -72,7 +72,7 @@ namespace MiveRex
         public System.Collections.Hashtable CreateMonitorList(int compID, String ComputerName)
         {
             //The resultant hashtable
-            System.Collections.Hashtable CreateServerListHTable = new System.Collections.Hashtable();
+            System.Collections.Hashtable CreateMonitorListHTable = new System.Collections.Hashtable();
 
             try
             {
@@ -85,18 +85,18 @@ namespace MiveRex
                     Request.RecordErrMsg(debugSearchTag, String.Format("Failed to get API Monitor Information output. [ComputerName:{0}; MachineID:{1}]", ComputerName, compID));
                     // Same failure convention as CreateServerList: a single error-text key mapped
                     // to null.
-                    CreateServerListHTable.Add(String.Format("Failed to get API Monitor Information output. [ComputerName:{0}; MachineID:{1}]", ComputerName, compID), null);
+                    CreateMonitorListHTable.Add(String.Format("Failed to get API Monitor Information output. [ComputerName:{0}; MachineID:{1}]", ComputerName, compID), null);
                 }
                 else
                 {
-                    CreateAPIHashtable(xmlSearchTag, ref request, ref CreateServerListHTable);
+                    CreateAPIHashtable(xmlSearchTag, ref request, ref CreateMonitorListHTable);
                 }
             }
             catch (System.Exception sysE)
             {
                 string error = sysE.ToString();
             }
-            return CreateServerListHTable;
+            return CreateMonitorListHTable;
         }
 
         //*****************************************************************
@@ -135,10 +135,10 @@ namespace MiveRex
                         switch (xmla.Name.ToUpper())
                         {
                             case "ID":
-                                id = xmla.Value.ToString();
+                                id = xmla.Value;
                                 break;
                             default:
-                                attributeList.Add(xmla.Name.ToString(), xmla.Value.ToString());
+                                attributeList.Add(xmla.Name, xmla.Value);
                                 break;
                         }
                     }
