@@ -31,12 +31,12 @@ namespace MiveRex
         /// </summary>
         public System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<System.String, System.Boolean>> multiResults = new System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<System.String, System.Boolean>>();
 
-        public PSMonScriptObj(String name, UInt32 compID, UInt32 monID, bool bDeg)
+        public PSMonScriptObj(String name, UInt32 compID, UInt32 monID, bool bDebug)
         {
             this.m_compName = name;
             this.m_compID = compID;
             this.m_monID = monID;
-            this.bDebugging = bDeg;
+            this.bDebugging = bDebug;
         }
 
 
@@ -140,7 +140,7 @@ namespace MiveRex
 
 			// Names and values go into the XML unescaped, so a '<' or '&' in them changes the
 			// message sent.
-			if( !r.SendRequest(278u, String.Format("<TYPE>C</TYPE><ID>{0}</ID><NAME>{1}</NAME><VAL>{2}</VAL>", computerID, propName, propVal), ref request, ref lcode, true, "PSMonScriptObj"))
+			if( !r.SendRequest((uint)Request.RequestCode.rrSetCustomInfo, String.Format("<TYPE>C</TYPE><ID>{0}</ID><NAME>{1}</NAME><VAL>{2}</VAL>", computerID, propName, propVal), ref request, ref lcode, true, "PSMonScriptObj"))
 				Request.RecordErrMsg("PSMonScriptObj", String.Format("Failed to SetComputerCustomPropByID. [CID:{0}; NAME:{1}; VAL:{2}; RETURN CODE:{3}; DATA:{4}]", computerID, propName, propVal, lcode, request));
 		}
 
@@ -158,7 +158,7 @@ namespace MiveRex
 			}
 			// Uses the same request code as SetComputerCustomPropByID, and the tags in the payload
 			// tell the two apart.
-			if(!lReq.SendRequest(278u, String.Format("<OID>{0}</OID><OT>1</OT><NAME>{1}</NAME>", MonID, name), ref request, ref lCode, true, "PSMonScriptObj"))
+			if(!lReq.SendRequest((uint)Request.RequestCode.rrSetCustomInfo, String.Format("<OID>{0}</OID><OT>1</OT><NAME>{1}</NAME>", MonID, name), ref request, ref lCode, true, "PSMonScriptObj"))
 			{
 				Request.RecordErrMsg("PSMonScriptObj", String.Format("Failed to Get Custom Value for CustomProp. [MONID:{0}; NAME:{1}; RETURN CODE:{2}; DATA:{3}]", MonID, name, lCode, request)); 
 			}
@@ -196,7 +196,7 @@ namespace MiveRex
 			{
 				Request.RecordErrMsg("PSMonScriptObj", String.Format("Getting Inventory Value. [PropID:{0}; CompID:{1}]", propertyID, computerID));
 			}
-			if(!lReq.SendRequest(318u, String.Format("<PID>{0}</PID><CID>{1}</CID>", propertyID, computerID), ref request, ref lCode, true, "PSMonScriptObj"))
+			if(!lReq.SendRequest((uint)Request.RequestCode.rrGetSystemInfo, String.Format("<PID>{0}</PID><CID>{1}</CID>", propertyID, computerID), ref request, ref lCode, true, "PSMonScriptObj"))
 			{
 				Request.RecordErrMsg("PSMonScriptObj", String.Format("Failed to Get Inventory Value. [PropID:{0}; CompID:{1}; RETURN CODE:{2}; DATA:{3}]", propertyID, computerID, lCode, request)); 
 			}
@@ -220,7 +220,7 @@ namespace MiveRex
 			{
 				Request.RecordErrMsg("PSMonScriptObj", String.Format("Sending Email Inforamtion. [TO:{0}; FROM:{1}]", toAddress, fromAddress));
 			}
-			if(!lReq.SendRequest(252u, String.Format("<TO>{0}</TO><FROM>{1}</FROM><SUBJECT>{2}</SUBJECT><BODY>{3}</BODY>", toAddress, fromAddress, emailSubject, emailBody), ref request, ref lCode, true, "PSMonScriptObj"))
+			if(!lReq.SendRequest((uint)Request.RequestCode.rrSendMail, String.Format("<TO>{0}</TO><FROM>{1}</FROM><SUBJECT>{2}</SUBJECT><BODY>{3}</BODY>", toAddress, fromAddress, emailSubject, emailBody), ref request, ref lCode, true, "PSMonScriptObj"))
 			{
 				Request.RecordErrMsg("PSMonScriptObj", String.Format("Failed to Send Email Information to the service from SendMail. [TO:{0}; FROM:{1}; RETURN CODE:{2}]", toAddress, fromAddress, lCode)); 
 			}
