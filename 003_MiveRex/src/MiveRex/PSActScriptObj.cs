@@ -17,7 +17,7 @@ namespace MiveRex
         int escalationStep = 0;
         string monitorCustomMessage = "";
         string details = "";
-        eMonitorStatus status = (eMonitorStatus)0;
+        eMonitorStatus status = eMonitorStatus.msUNKNOWN;
         string group = "";
         string groupPath = "";
         string machine = "";
@@ -37,9 +37,9 @@ namespace MiveRex
         public Dictionary<string, List<string>> nameValues = new Dictionary<string, List<string>>();
         public long uniqueID = 0;
 
-        public PSActScriptObj(bool bDeg)
+        public PSActScriptObj(bool bDebug)
         {
-            bDebugging = bDeg;
+            bDebugging = bDebug;
         }
 
         public void Serialize(XMLArchive arch)
@@ -135,7 +135,7 @@ namespace MiveRex
         /// with three rows where only the first and third have "Extra1" the array has two entries.
         /// Array positions therefore need not match row positions.
         /// </summary>
-        private System.Array Retrive_ScriptRows_Data2(string keyName)
+        private System.Array Retrive_ScriptRows_Column(string keyName)
         {
             List<string> retVal = new List<string>();
             string val;
@@ -161,7 +161,7 @@ namespace MiveRex
                 computerID = (int)compID;
 
             string resp = "";
-            Request.rrCode reqCode = (Request.rrCode)0;
+            Request.rrCode reqCode = 0;
             Request req = new Request();
 
             // The values are inserted into the request markup as they are. Characters such as '<'
@@ -192,7 +192,7 @@ namespace MiveRex
         {
             string resp = "";
             Request req = new Request();
-            Request.rrCode reqCode = (Request.rrCode)0;
+            Request.rrCode reqCode = 0;
 
             if (bDebugging)
             {
@@ -217,7 +217,7 @@ namespace MiveRex
         {
             string resp = "";
             Request req = new Request();
-            Request.rrCode reqCode = (Request.rrCode)0;
+            Request.rrCode reqCode = 0;
 
             // 0 selects the computer from the alert. Any other value queries that computer.
             if (0 == computerID)
@@ -251,8 +251,7 @@ namespace MiveRex
         {
             get
             {
-                string keyName = "CurrentValue";
-                return Retrive_ScriptRows_Data2(keyName);
+                return Retrive_ScriptRows_Column("CurrentValue");
             }
         }
 
@@ -260,8 +259,7 @@ namespace MiveRex
         {
             get
             {
-                string keyName = "Extra1";
-                return Retrive_ScriptRows_Data2(keyName);
+                return Retrive_ScriptRows_Column("Extra1");
             }
         }
 
@@ -269,8 +267,7 @@ namespace MiveRex
         {
             get
             {
-                string keyName = "Extra2";
-                return Retrive_ScriptRows_Data2(keyName);
+                return Retrive_ScriptRows_Column("Extra2");
             }
         }
 
@@ -278,8 +275,7 @@ namespace MiveRex
         {
             get
             {
-                string keyName = "Item";
-                return Retrive_ScriptRows_Data2(keyName);
+                return Retrive_ScriptRows_Column("Item");
             }
         }
 
@@ -287,8 +283,7 @@ namespace MiveRex
         {
             get
             {
-                string keyName = "ItemType";
-                return Retrive_ScriptRows_Data2(keyName);
+                return Retrive_ScriptRows_Column("ItemType");
             }
         }
 
@@ -296,8 +291,7 @@ namespace MiveRex
         {
             get
             {
-                string keyName = "LimitValue";
-                return Retrive_ScriptRows_Data2(keyName);
+                return Retrive_ScriptRows_Column("LimitValue");
             }
         }
 
@@ -305,8 +299,7 @@ namespace MiveRex
         {
             get
             {
-                string keyName = "State";
-                return Retrive_ScriptRows_Data2(keyName);
+                return Retrive_ScriptRows_Column("State");
             }
         }
 
@@ -352,7 +345,7 @@ namespace MiveRex
         {
             string resp = "";
             Request req = new Request();
-            Request.rrCode reqCode = (Request.rrCode)0;
+            Request.rrCode reqCode = 0;
 
             if (bDebugging)
             {
@@ -400,9 +393,9 @@ namespace MiveRex
 
             try
             {
-                APICalls obj = new APICalls();
+                APICalls apiCalls = new APICalls();
                 // The alert's machine name is passed no matter which compID is requested.
-                retVal = obj.CreateMonitorList(compID, this.machine);
+                retVal = apiCalls.CreateMonitorList(compID, this.machine);
             }
             catch(Exception ex)
             {
@@ -428,8 +421,8 @@ namespace MiveRex
 
             try
             {
-                APICalls obj = new APICalls();
-                retVal = obj.CreateServerList(groupID, includeChildGroups, this.machine);
+                APICalls apiCalls = new APICalls();
+                retVal = apiCalls.CreateServerList(groupID, includeChildGroups, this.machine);
             }
             catch (Exception ex)
             {
@@ -447,8 +440,8 @@ namespace MiveRex
         {
             try
             {
-                APICalls obj = new APICalls();
-                obj.ackAlert(errID, ackAlerts, ackedBy);
+                APICalls apiCalls = new APICalls();
+                apiCalls.ackAlert(errID, ackAlerts, ackedBy);
             }
             catch (Exception ex)
             {
