@@ -261,7 +261,7 @@ namespace ReqRespDNClient
                     WebResponse response = request.GetResponse();
                     System.IO.Stream responseStream = response.GetResponseStream();
                     System.IO.StreamReader readStream = new System.IO.StreamReader(responseStream, new System.Text.UTF8Encoding());
-                    returnedData = (string)readStream.ReadToEnd();
+                    returnedData = readStream.ReadToEnd();
                     bRetVal = true;
                     response.Close();
 
@@ -413,7 +413,7 @@ namespace ReqRespDNClient
                     WebResponse response = request.GetResponse();
                     System.IO.Stream responseStream = response.GetResponseStream();
                     System.IO.StreamReader readStream = new System.IO.StreamReader(responseStream, new System.Text.UTF8Encoding());
-                    String outString = (string)readStream.ReadToEnd();
+                    String outString = readStream.ReadToEnd();
                     response.Close();
 
                     lock (cookieContainer)
@@ -448,22 +448,22 @@ namespace ReqRespDNClient
                                 // Loop until the thing is done.
                                 do
                                 {
-                                    int pn = returnedData.IndexOf("<ASYNCREQID>");
-                                    int pk = returnedData.IndexOf("</ASYNCREQID>");
+                                    int idStart = returnedData.IndexOf("<ASYNCREQID>");
+                                    int idEnd = returnedData.IndexOf("</ASYNCREQID>");
 
-                                    if (pn == -1 || pk == -1)
+                                    if (idStart == -1 || idEnd == -1)
                                     {
                                         RecordErrMsg(String.Format("SendRequest[{0}:{1}]", caller, requestID),
                                             String.Format("Got E_LONG_RUNNING_TXN but missing ASYNCREQID"));
                                         break;
                                     }
 
-                                    pn += 12;
+                                    idStart += 12;
 
-                                    String xmlString = returnedData.Substring(pn, pk - pn);
+                                    String asyncReqID = returnedData.Substring(idStart, idEnd - idStart);
 
 
-                                    SendRequest(RID_GET_LONG_RUNNING_TXN_RESULT, String.Format("<ASYNCREQID>{0}</ASYNCREQID>", xmlString), ref returnedData, ref retCode, true, caller);
+                                    SendRequest(RID_GET_LONG_RUNNING_TXN_RESULT, String.Format("<ASYNCREQID>{0}</ASYNCREQID>", asyncReqID), ref returnedData, ref retCode, true, caller);
 
                                 } while (retCode == rrCode.E_LONG_RUNNING_TXN);
                             }
@@ -542,8 +542,8 @@ namespace ReqRespDNClient
             // Filter out name mismatch and chain problems.  The self signed cert apparently pops these
             // policyerrors.  However, don't want to turn those off so we at least catch
             // when we're not using https.
-            SslPolicyErrors tempV = (sslPolicyErrors & ~(SslPolicyErrors.RemoteCertificateNameMismatch | SslPolicyErrors.RemoteCertificateChainErrors));
-            if (SslPolicyErrors.None == tempV)
+            SslPolicyErrors remainingErrors = (sslPolicyErrors & ~(SslPolicyErrors.RemoteCertificateNameMismatch | SslPolicyErrors.RemoteCertificateChainErrors));
+            if (SslPolicyErrors.None == remainingErrors)
             {
                 bOk = true;
             }
