@@ -248,14 +248,10 @@ namespace ReqRespDNClient
             ++gtPos;
 
             // Unescape embedded stuff
-            String cdata_start = "<![CDATA[";
-            String cdata_end = "]]>";
-            int cdata_start_len = cdata_start.Length;
-            int cdata_end_len = cdata_end.Length;
-            if (String.Compare(xml, gtPos, cdata_start, 0, cdata_start_len) == 0)
+            if (String.Compare(xml, gtPos, CDATA_START, 0, CDATA_START_LEN) == 0)
             {
-                gtPos += cdata_start_len;
-                endPos -= cdata_end_len;
+                gtPos += CDATA_START_LEN;
+                endPos -= CDATA_END_LEN;
             }
 
             String val = xml.Substring(gtPos, endPos - gtPos);
@@ -267,9 +263,9 @@ namespace ReqRespDNClient
             using (new XMLStartElement(this, String.Format("Obj-{0}", name)))
             {
                 WriteToArchive(String.Format("{0}_count", name), (uint)val.GetLength(0));
-                foreach (uint val1 in val)
+                foreach (uint entry in val)
                 {
-                    WriteToArchive(name, val1);
+                    WriteToArchive(name, entry);
                 }
             }
         }
@@ -278,9 +274,9 @@ namespace ReqRespDNClient
             using (new XMLStartElement(this, String.Format("Obj-{0}", name)))
             {
                 WriteToArchive(String.Format("{0}_count", name), (uint)val.GetLength(0));
-                foreach (String val1 in val)
+                foreach (String entry in val)
                 {
-                    WriteToArchive(name, val1);
+                    WriteToArchive(name, entry);
                 }
             }
         }
@@ -475,18 +471,18 @@ namespace ReqRespDNClient
             return true;
         }
 
-        public void GetNameValueArray(ref XMLArchive arch, String listName, ref List<Dictionary<String, String>> v)
+        public void GetNameValueArray(ref XMLArchive arch, String listName, ref List<Dictionary<String, String>> rows)
         {
             using (new XMLStartElement(arch, listName))
             {
-                v = new List<Dictionary<string, string>>();
+                rows = new List<Dictionary<string, string>>();
                 uint count = 0;
                 arch.ReadFromArchive("count", ref count, 0);
                 for (uint i = 0; i < count; ++i)
                 {
                     Dictionary<String, String> names = new Dictionary<string, string>();
                     arch.ReadFromArchive("Item", ref names);
-                    v.Add(names);
+                    rows.Add(names);
                 }
             }
         }
