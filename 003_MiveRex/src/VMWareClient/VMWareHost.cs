@@ -381,11 +381,11 @@ namespace VMWareClient
             QueryCheck(ref log);
 
             PropertyFilterSpec propertyFilterSpec = GetVMQuery();
-            ObjectContent[] hostSystemContent = null;
+            ObjectContent[] virtualMachineContent = null;
             try
             {
-                hostSystemContent = RetrieveProperties(new PropertyFilterSpec[] {propertyFilterSpec});
-                if (null == hostSystemContent)
+                virtualMachineContent = RetrieveProperties(new PropertyFilterSpec[] {propertyFilterSpec});
+                if (null == virtualMachineContent)
                     log += "\r\nQueryVirtualMachineInformation got null properties";
             }
             catch (WebException e)
@@ -397,7 +397,7 @@ namespace VMWareClient
             }
 
             // a host with no virtual machines answers with null
-            PopulateVirtualMachineInformation(hostSystemContent ?? new ObjectContent[0], ref log);
+            PopulateVirtualMachineInformation(virtualMachineContent ?? new ObjectContent[0], ref log);
         }
 
         private void PopulateVirtualMachineInformation(IEnumerable<ObjectContent> virtualMachineContent, ref string log)
@@ -430,7 +430,7 @@ namespace VMWareClient
 
         private static TraversalSpec GetVMTraversalSpec()
         {
-            TraversalSpec dataCenterToHostFolderTraversalSpec = new TraversalSpec
+            TraversalSpec dataCenterToVMFolderTraversalSpec = new TraversalSpec
                 {
                     name = "DataCenterToVMFolder",
                     type = "Datacenter",
@@ -440,7 +440,7 @@ namespace VMWareClient
 
             SelectionSpec visitFolders = new SelectionSpec {name = "VisitFolders"};
             SelectionSpec[] visitFoldersSelection = new SelectionSpec[] {visitFolders};
-            dataCenterToHostFolderTraversalSpec.selectSet = visitFoldersSelection;
+            dataCenterToVMFolderTraversalSpec.selectSet = visitFoldersSelection;
 
             TraversalSpec visitFolderTraversalSpec = new TraversalSpec
                 {
@@ -449,7 +449,7 @@ namespace VMWareClient
                     path = "childEntity",
                     skip = false
                 };
-            visitFoldersSelection = new SelectionSpec[] {visitFolders, dataCenterToHostFolderTraversalSpec};
+            visitFoldersSelection = new SelectionSpec[] {visitFolders, dataCenterToVMFolderTraversalSpec};
             visitFolderTraversalSpec.selectSet = visitFoldersSelection;
             return visitFolderTraversalSpec;
         }
@@ -458,7 +458,7 @@ namespace VMWareClient
         {
             try
             {
-                TraversalSpec computeResourceToHostSystemTraversalSpec = GetVMTraversalSpec();
+                TraversalSpec vmTraversalSpec = GetVMTraversalSpec();
                 PropertySpec propertySpec = new PropertySpec {all = true, pathSet = new[] {"name", "runtime.powerState"}, type = "VirtualMachine"};
                 PropertySpec[] propertySpecs = new PropertySpec[] {propertySpec};
 
@@ -466,7 +466,7 @@ namespace VMWareClient
                     {
                         obj = _sic.rootFolder,
                         skip = true,
-                        selectSet = new SelectionSpec[] {computeResourceToHostSystemTraversalSpec}
+                        selectSet = new SelectionSpec[] {vmTraversalSpec}
                     };
                 ObjectSpec[] objectSpecs = new ObjectSpec[] {objectSpec};
                 PropertyFilterSpec propertyFilterSpec = new PropertyFilterSpec {propSet = propertySpecs, objectSet = objectSpecs};
@@ -906,9 +906,9 @@ namespace VMWareClient
 
         private ObjectContent[] RetrieveProperties(PropertyFilterSpec[] propertyFilterSpecs)
         {
-            ObjectContent[] r = _service.RetrieveProperties(_sic.propertyCollector, propertyFilterSpecs);
+            ObjectContent[] retrievedObjects = _service.RetrieveProperties(_sic.propertyCollector, propertyFilterSpecs);
             _lastOperationTimeStamp = DateTime.Now;
-            return r;
+            return retrievedObjects;
         }
 
         private ManagedObjectReference CreatePropertyFilter(string[] propertyArray, string objectType, TraversalSpec traversalSpec)
